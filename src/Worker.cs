@@ -78,7 +78,8 @@ namespace ObreTia.Draravo.SQLReplicationService
 
                             cmd.Parameters.Clear();
                             cmd.Parameters.Add("@ResultID", System.Data.SqlDbType.Int).Value = 0;
-                            cmd.Parameters.Add("@ResultMsg", System.Data.SqlDbType.NVarChar).Value = string.Empty;
+                            cmd.Parameters.Add("@ResultMsg", System.Data.SqlDbType.NVarChar, 4000).Value = string.Empty;
+                            cmd.Parameters[0].Direction = cmd.Parameters[1].Direction = ParameterDirection.InputOutput;
                             cmd.ExecuteNonQuery();
 
                             int? result = 0;
