@@ -43,73 +43,71 @@ namespace ObreTia.Draravo.SQLReplicationService
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                // The whole cycle, including the procedure call, runs only when Information
-                // logging is enabled; otherwise the loop only waits.
                 if (_logger.IsEnabled(LogLevel.Information))
                 {
                     _logger.LogInformation("Worker running at: {time}", DateTimeOffset.Now);
+                }
 
-                    // A new connection is opened and disposed on every cycle, so nothing stays
-                    // open between runs.
-                    using (SqlConnection conn = new SqlConnection(_dbConnectionString))
+                // A new connection is opened and disposed on every cycle, so nothing stays
+                // open between runs.
+                using (SqlConnection conn = new SqlConnection(_dbConnectionString))
+                {
+                    //check connection to db
+                    if (conn.State == System.Data.ConnectionState.Closed)
                     {
-                        //check connection to db
-                        if (conn.State == System.Data.ConnectionState.Closed)
-                        {
-                            // try to connect to DB
-                            try
-                            {
-                                conn.Open();
-                            }
-                            catch (Exception ex)
-                            {
-                                // A failed open is only logged; execution is still attempted
-                                // below, and its failure lands in the second catch.
-                                _logger.LogCritical(ex, $"Could not connect to Server: {conn.DataSource} Database: { conn.Database}");
-                            }
-                        }
-
+                        // try to connect to DB
                         try
                         {
-                            SqlCommand cmd = conn.CreateCommand();
-
-                            cmd.CommandText = _replicationProcName;
-                            cmd.CommandType = System.Data.CommandType.StoredProcedure;
-
-                            cmd.Parameters.Clear();
-                            cmd.Parameters.Add("@ResultID", System.Data.SqlDbType.Int).Value = 0;
-                            cmd.Parameters.Add("@ResultMsg", System.Data.SqlDbType.NVarChar, 4000).Value = string.Empty;
-                            cmd.Parameters[0].Direction = cmd.Parameters[1].Direction = ParameterDirection.InputOutput;
-                            cmd.ExecuteNonQuery();
-
-                            int? result = 0;
-                            string resultMsg = "Not set";
-
-                            // Parameters are read back by position in the order they were added: 0
-                            // is @ResultID, 1 is @ResultMsg.
-                            result = ((int?)cmd.Parameters[0].Value);
-                            if (cmd.Parameters.Count > 0)
-                                result = (int)cmd.Parameters[0].Value;
-
-                            if (cmd.Parameters.Count > 1)
-                                resultMsg = cmd.Parameters[1].Value.ToString();
-
-                            // log if any error occurred
-                            if ((!result.HasValue || result.Value < 0))
-                            {
-                                _logger.LogError($"Result ID #: {result} - Result Message: {resultMsg}");
-                            } else
-                            {
-                                _logger.LogInformation($"Executed Replication Procedure: {cmd.CommandText} Record Count:{result} Result Message: {resultMsg}");
-                            }
-
+                            conn.Open();
                         }
                         catch (Exception ex)
                         {
-                            // Catching here keeps one failed run from ending the loop; the next
-                            // run happens after the delay.
-                            _logger.LogCritical(ex, $"Could not execute Procedure: {_replicationProcName}");
+                            // A failed open is only logged; execution is still attempted
+                            // below, and its failure lands in the second catch.
+                            _logger.LogCritical(ex, $"Could not connect to Server: {conn.DataSource} Database: { conn.Database}");
                         }
+                    }
+
+                    try
+                    {
+                        SqlCommand cmd = conn.CreateCommand();
+
+                        cmd.CommandText = _replicationProcName;
+                        cmd.CommandType = System.Data.CommandType.StoredProcedure;
+
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.Add("@ResultID", System.Data.SqlDbType.Int).Value = 0;
+                        cmd.Parameters.Add("@ResultMsg", System.Data.SqlDbType.NVarChar, 4000).Value = string.Empty;
+                        cmd.Parameters[0].Direction = cmd.Parameters[1].Direction = ParameterDirection.InputOutput;
+                        cmd.ExecuteNonQuery();
+
+                        int? result = 0;
+                        string resultMsg = "Not set";
+
+                        // Parameters are read back by position in the order they were added: 0
+                        // is @ResultID, 1 is @ResultMsg.
+                        result = ((int?)cmd.Parameters[0].Value);
+                        if (cmd.Parameters.Count > 0)
+                            result = (int)cmd.Parameters[0].Value;
+
+                        if (cmd.Parameters.Count > 1)
+                            resultMsg = cmd.Parameters[1].Value.ToString();
+
+                        // log if any error occurred
+                        if ((!result.HasValue || result.Value < 0))
+                        {
+                            _logger.LogError($"Result ID #: {result} - Result Message: {resultMsg}");
+                        } else
+                        {
+                            _logger.LogInformation($"Executed Replication Procedure: {cmd.CommandText} Record Count:{result} Result Message: {resultMsg}");
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        // Catching here keeps one failed run from ending the loop; the next
+                        // run happens after the delay.
+                        _logger.LogCritical(ex, $"Could not execute Procedure: {_replicationProcName}");
                     }
                 }
 

@@ -8,11 +8,11 @@ namespace ObreTia.Draravo.SQLReplicationService.Tests
     // Runs the service as it is started, with src/appsettings.json, against the stand-in in stubs/.
     public class WorkerTests
     {
-        // Starts the service, waits for its third run to begin, stops it with SIGTERM and
-        // returns its log.
+        // Starts the service, waits for its third run to begin or its third error, stops it with
+        // SIGTERM and returns its log. A setting that starts with "--" is passed as it is.
         private static string Run(params string[] settings)
         {
-            var start = new ProcessStartInfo("dotnet", [typeof(Worker).Assembly.Location, .. settings.Prepend("ScanIntervalSeconds=1").Select(s => "--AppSettings:" + s)])
+            var start = new ProcessStartInfo("dotnet", [typeof(Worker).Assembly.Location, .. settings.Prepend("ScanIntervalSeconds=1").Select(s => s.StartsWith("--") ? s : "--AppSettings:" + s)])
             {
                 WorkingDirectory = Path.Combine(AppContext.BaseDirectory, "../../../../src"),
                 RedirectStandardOutput = true
@@ -21,7 +21,7 @@ namespace ObreTia.Draravo.SQLReplicationService.Tests
             var log = "";
             service.OutputDataReceived += (_, line) => { lock (start) log += line.Data + "\n"; };
             service.BeginOutputReadLine();
-            for (var i = 0; i < 300 && Regex.Matches(log, "Worker running").Count < 3; i++)
+            for (var i = 0; i < 300 && Regex.Matches(log, "Worker running|fail:").Count < 3; i++)
                 Thread.Sleep(100);
             Process.Start("kill", service.Id.ToString()).WaitForExit();
             service.WaitForExit();
@@ -47,6 +47,8 @@ namespace ObreTia.Draravo.SQLReplicationService.Tests
         {
             MariaDb("CREATE OR REPLACE PROCEDURE FailingRun(INOUT ResultID INT, INOUT ResultMsg VARCHAR(4000)) SELECT -1, 'source offline' INTO ResultID, ResultMsg");
             Assert.Matches("fail: .*\n +Result ID #: -1 - Result Message: source offline\n", Run("ReplicationProcName=FailingRun"));
+            // The procedure also runs when Information logging is off.
+            Assert.Matches("fail: .*\n +Result ID #: -1 ", Run("ReplicationProcName=FailingRun", "--Logging:LogLevel:Default=Warning"));
         }
 
         [Theory]
