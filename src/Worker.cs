@@ -86,7 +86,6 @@ namespace ObreTia.Draravo.SQLReplicationService
 
                         // Parameters are read back by position in the order they were added: 0
                         // is @ResultID, 1 is @ResultMsg.
-                        result = ((int?)cmd.Parameters[0].Value);
                         if (cmd.Parameters.Count > 0)
                             result = (int)cmd.Parameters[0].Value;
 
